@@ -36,7 +36,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
         public ElleRelCloudServiceManagerV2()
         {
-            _BlobServiceClient = new BlobServiceClient(_blobconnectionstring);
+            _BlobServiceClient = new BlobServiceClient(Environment.GetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING") ?? _blobconnectionstring);
         }
 
         /// <summary>

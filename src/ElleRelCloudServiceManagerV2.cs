@@ -412,7 +412,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
             try
             {
                 var blobc = _BlobServiceClient.GetBlobContainerClient(blobcontainer);
-                var files = blobc.GetBlobs();
+                var files = blobc.GetBlobs(new GetBlobsOptions { Traits = BlobTraits.Metadata });
                 foreach (var f in files)
                 {
                     var x = new BlobFileInfo

@@ -178,7 +178,7 @@ namespace VelleRio.CloudService.Azure.Tests
 
             var listed = (await Cloud.GetContainerFileListAsync(c)).ToDictionary(f => f.BlobName, f => f.MD5Checksum);
             Assert.Equal(new Dictionary<string, string> { ["a.txt"] = "abc123", ["b.txt"] = null }, listed);
-            Assert.Equal(listed.Keys, Cloud.GetContainerFileList(c).Select(f => f.BlobName));
+            Assert.Equal(listed, Cloud.GetContainerFileList(c).ToDictionary(f => f.BlobName, f => f.MD5Checksum));
         }
 
         [Fact]

@@ -871,8 +871,6 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 var blob = s.GetBlobClient(refname);
 
-                // When the blob does not exist, nothing is written, yet the method still reaches
-                // the true return below.
                 if ((blob.Exists()))
                 {
                     var blobToDownload = blob.Download().Value;
@@ -898,10 +896,10 @@ namespace VelleRio.CloudService.Azure.CloudServices
                             }
                         }
                     }
-
+                    return true;
                 }
 
-                return true;
+                return false;
             }
             catch (Exception)
             {
@@ -942,9 +940,10 @@ namespace VelleRio.CloudService.Azure.CloudServices
                             });
                         }
                     }
+                    return true;
                 }
 
-                return true;
+                return false;
             }
             catch (Exception)
             {

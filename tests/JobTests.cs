@@ -145,13 +145,14 @@ namespace VelleRio.CloudService.Azure.Tests
             Assert.Equal("file one", File.ReadAllText(f1));
             Assert.Equal("file two", File.ReadAllText(f2));
 
+            Assert.False(Cloud.DownloadFileFromContainer(f1, "none.txt", c, null));
             Assert.False(await Cloud.DownloadFileFromContainerAsync(f2, "none.txt", c, null));
             File.Delete(f1);
             File.Delete(f2);
         }
 
         [Fact]
-        public async Task J07_DownloadToMemory_ProgressAndBytes_MissingIsNull()
+        public async Task J07_DownloadToMemory_ProgressAndBytes_MissingIsFalseOrNull()
         {
             var c = NewContainer();
             var bytes = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
@@ -166,6 +167,7 @@ namespace VelleRio.CloudService.Azure.Tests
             Assert.Equal(ms.Length, ms.Position);
             Assert.Equal(bytes, ms.ToArray());
 
+            Assert.False(Cloud.DownloadToMemoryStreamFileFromContainer(null, "none.bin", c, null));
             Assert.Null(await Cloud.DownloadToMemoryStreamFromContainerAsync(null, "none.bin", c, null));
         }
 

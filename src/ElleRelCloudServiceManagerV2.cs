@@ -286,9 +286,11 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 var descontainer = _BlobServiceClient.GetBlobContainerClient(desblobcontainer);
 
                 var destinationBlob = descontainer.GetBlobClient(refname);
-                // This returns as soon as the copy is accepted, without waiting for it to finish.
+                // This waits until the copy has ended, then deletes the source blob.
                 // The destination keeps the source's name.
-                await destinationBlob.StartCopyFromUriAsync(sourceBlob.Uri);
+                var copyOperation = await destinationBlob.StartCopyFromUriAsync(sourceBlob.Uri);
+                await copyOperation.WaitForCompletionAsync();
+                await sourceBlob.DeleteAsync();
                 return true;
             }
             catch (Exception)

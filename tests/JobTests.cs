@@ -255,6 +255,7 @@ namespace VelleRio.CloudService.Azure.Tests
 
             Assert.True(await Cloud.MoveBlob("b.txt", src, dst));
             Assert.Equal("moving", Cloud.DownloadToStringFromContainer("b.txt", dst, null));
+            Assert.False(Cloud.IsFileOnBolb("b.txt", src));
         }
 
         [Fact]

@@ -1118,7 +1118,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 var s = _BlobServiceClient.GetBlobContainerClient(blobcontainer);
 
                 var blob = s.GetBlobClient(refname);
-                blob.DeleteIfExistsAsync(DeleteSnapshotsOption.None);
+                blob.DeleteIfExists(DeleteSnapshotsOption.None);
 
 
                 return true;

@@ -288,6 +288,7 @@ namespace VelleRio.CloudService.Azure.Tests
             Assert.True(await Cloud.RemoveFileAtContainer("r1.txt", c));
             Assert.False(Cloud.IsFileOnBolb("r1.txt", c));
             Assert.True(Cloud.RemoveFileAtContainerNoAsync("r2.txt", c));
+            Assert.False(Cloud.IsFileOnBolb("r2.txt", c));
 
             Assert.True(await Cloud.RemoveFileAtContainer("none.txt", c));
             Assert.True(Cloud.RemoveFileAtContainerNoAsync("none.txt", c));

@@ -388,11 +388,11 @@ namespace VelleRio.CloudService.Azure.CloudServices
         {
             try
             {
-                // Creating a container that already exists throws. Swallowing that exception gives
-                // the "if not exist" behavior, but it also hides every other failure.
+                // Creating a container that already exists throws. Swallowing only that exception gives
+                // the "if not exist" behavior; every other failure reaches the caller.
                 _BlobServiceClient.CreateBlobContainer(blobcontainer);
             }
-            catch (Exception)
+            catch (RequestFailedException e) when (e.ErrorCode == BlobErrorCode.ContainerAlreadyExists)
             {
             }
         }
@@ -403,7 +403,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
             {
                 await _BlobServiceClient.CreateBlobContainerAsync(blobcontainer);
             }
-            catch (Exception)
+            catch (RequestFailedException e) when (e.ErrorCode == BlobErrorCode.ContainerAlreadyExists)
             {
             }
         }
@@ -761,7 +761,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 if ((blob.Exists()))
                 {
-                    var blobToDownload = blob.Download().Value;
+                    using var blobToDownload = blob.Download().Value;
 
                     var outputStream = new MemoryStream();
 
@@ -823,14 +823,14 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 if (await blob.ExistsAsync())
                 {
-                    var blobToDownload = await blob.DownloadAsync();
+                    using var blobToDownload = (await blob.DownloadAsync()).Value;
 
                     var outputStream = new MemoryStream();
 
                     var downloadBuffer = new Byte[8192000];
                     int bytesRead;
                     int totalBytesDownloaded = 0;
-                    while ((bytesRead = await blobToDownload.Value.Content.ReadAsync(downloadBuffer, 0, downloadBuffer.Length)) != 0)
+                    while ((bytesRead = await blobToDownload.Content.ReadAsync(downloadBuffer, 0, downloadBuffer.Length)) != 0)
                     {
                         outputStream.Write(downloadBuffer, 0, bytesRead);
                         totalBytesDownloaded += bytesRead;
@@ -839,7 +839,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                             action(new ProgressEventArg()
                             {
                                 TransferByte = totalBytesDownloaded,
-                                TotalByte = blobToDownload.Value.ContentLength,
+                                TotalByte = blobToDownload.ContentLength,
                             });
                         }
                     }
@@ -875,7 +875,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 if ((blob.Exists()))
                 {
-                    var blobToDownload = blob.Download().Value;
+                    using var blobToDownload = blob.Download().Value;
 
                     var downloadBuffer = new Byte[8192000];
                     int bytesRead;
@@ -922,7 +922,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 // or failure, plus the progress callbacks, reach the caller.
                 if ((blob.Exists()))
                 {
-                    var blobToDownload = blob.Download().Value;
+                    using var blobToDownload = blob.Download().Value;
 
                     var outputStream = new MemoryStream();
 
@@ -972,7 +972,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 {
                     // The token is passed to the download and to each read, but not to the
                     // existence check.
-                    var blobToDownload = await blob.DownloadAsync(cancellationToken);
+                    using var blobToDownload = (await blob.DownloadAsync(cancellationToken)).Value;
 
                     byte[] downloadBuffer = new Byte[8192000];
                     int totalBytesDownloaded = 0;
@@ -984,7 +984,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                         using (FileStream fs = File.Open(file, FileMode.Create, FileAccess.ReadWrite))
                         {
                             int bytesRead;
-                            while ((bytesRead = await blobToDownload.Value.Content.ReadAsync(downloadBuffer, 0, downloadBuffer.Length,cancellationToken)) != 0)
+                            while ((bytesRead = await blobToDownload.Content.ReadAsync(downloadBuffer, 0, downloadBuffer.Length,cancellationToken)) != 0)
                             {
                                 fs.Write(downloadBuffer, 0, bytesRead);
                                 totalBytesDownloaded += bytesRead;
@@ -994,7 +994,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                                     action(new ProgressEventArg()
                                     {
                                         TransferByte = totalBytesDownloaded,
-                                        TotalByte = blobToDownload.Value.ContentLength,
+                                        TotalByte = blobToDownload.ContentLength,
                                     });
                                 }
                             }
@@ -1039,7 +1039,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 if (await blob.ExistsAsync())
                 {
-                    var blobToDownload = await blob.DownloadAsync();
+                    using var blobToDownload = (await blob.DownloadAsync()).Value;
 
                     var outputStream = new MemoryStream();
 
@@ -1049,7 +1049,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                     var downloadBuffer = new Byte[819200];
                     int bytesRead;
                     int totalBytesDownloaded = 0;
-                    while ((bytesRead = await blobToDownload.Value.Content.ReadAsync(downloadBuffer, 0, downloadBuffer.Length)) != 0)
+                    while ((bytesRead = await blobToDownload.Content.ReadAsync(downloadBuffer, 0, downloadBuffer.Length)) != 0)
                     {
                         outputStream.Write(downloadBuffer, 0, bytesRead);
                         totalBytesDownloaded += bytesRead;
@@ -1059,7 +1059,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                             action(new ProgressEventArg()
                             {
                                 TransferByte = totalBytesDownloaded,
-                                TotalByte = blobToDownload.Value.ContentLength,
+                                TotalByte = blobToDownload.ContentLength,
                             });
                         }
                     }

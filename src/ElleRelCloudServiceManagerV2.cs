@@ -307,7 +307,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 var blobclient = s.GetBlobClient(refname);
                 // GetProperties throws when the blob is missing, so any exception, including
                 // network failures, is reported as false.
-                var properties = blobclient.GetProperties();
+                blobclient.GetProperties();
                 return true;
             }
             catch (Exception)
@@ -325,8 +325,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 var blobclient = s.GetBlobClient(refname);
                 // Any exception, such as a network failure, is also reported as false, so false
                 // does not always mean the blob is absent.
-                var properties = await blobclient.ExistsAsync();
-                if (properties)
+                if (await blobclient.ExistsAsync())
                 {
                     return true;
                 }

@@ -253,8 +253,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                     sasBuilder.Identifier = storedPolicyName;
                 }
 
-                Uri sasURI = blobClient.GenerateSasUri(sasBuilder);
-                return sasURI;
+                return blobClient.GenerateSasUri(sasBuilder);
             }
             else
             {
@@ -758,7 +757,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 var blob = s.GetBlobClient(refname);
 
-                if ((blob.Exists()))
+                if (blob.Exists())
                 {
                     using var blobToDownload = blob.Download().Value;
 
@@ -872,7 +871,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 var blob = s.GetBlobClient(refname);
 
-                if ((blob.Exists()))
+                if (blob.Exists())
                 {
                     using var blobToDownload = blob.Download().Value;
 
@@ -919,7 +918,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
 
                 // The data is read into a memory stream that is discarded on return. Only success
                 // or failure, plus the progress callbacks, reach the caller.
-                if ((blob.Exists()))
+                if (blob.Exists())
                 {
                     using var blobToDownload = blob.Download().Value;
 

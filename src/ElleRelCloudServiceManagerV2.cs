@@ -1,5 +1,4 @@
 using Azure;
-using Azure.Storage;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using Azure.Storage.Blobs.Specialized;
@@ -65,7 +64,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                     await copyOperation.WaitForCompletionAsync();
                     var copy = (await destBlob.GetPropertiesAsync()).Value;
                     Console.WriteLine($"Copy status: {copy.CopyStatus}");
-                    Console.WriteLine($"Copy progress: " + copy.CopyProgress);
+                    Console.WriteLine($"Copy progress: {copy.CopyProgress}");
                     Console.WriteLine($"Completion time: {copy.CopyCompletedOn}");
                     Console.WriteLine($"Total bytes: {copy.ContentLength}");
                     return true;
@@ -99,7 +98,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                     await copyOperation.WaitForCompletionAsync();
                     var copy = (await destinationBlob.GetPropertiesAsync()).Value;
                     Console.WriteLine($"Copy status: {copy.CopyStatus}");
-                    Console.WriteLine($"Copy progress: " + copy.CopyProgress);
+                    Console.WriteLine($"Copy progress: {copy.CopyProgress}");
                     Console.WriteLine($"Completion time: {copy.CopyCompletedOn}");
                     Console.WriteLine($"Total bytes: {copy.ContentLength}");
                     return true;
@@ -715,7 +714,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
             }
         }
 
-        public async Task<bool> UploadFileToContainerAsync(string file, string refname, string blobcontainer, IProgress<long> progressHandler, IDictionary<string, string> metadata = null, System.Threading.CancellationToken cancellationToken=default)
+        public async Task<bool> UploadFileToContainerAsync(string file, string refname, string blobcontainer, IProgress<long> progressHandler, IDictionary<string, string> metadata = null, CancellationToken cancellationToken=default)
         {
             try
             {

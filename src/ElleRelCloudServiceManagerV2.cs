@@ -414,7 +414,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 var files = blobc.GetBlobs(new GetBlobsOptions { Traits = BlobTraits.Metadata });
                 foreach (var f in files)
                 {
-                    var x = new BlobFileInfo
+                    var fileInfo = new BlobFileInfo
                     {
                         BlobName = f.Name
                     };
@@ -424,13 +424,13 @@ namespace VelleRio.CloudService.Azure.CloudServices
                         // The metadata indexer throws when the "contentmd5" key is absent. The
                         // empty catch turns that into a null checksum, so the blob is still
                         // listed.
-                        x.MD5Checksum = f.Metadata == null ? null : f.Metadata["contentmd5"];
+                        fileInfo.MD5Checksum = f.Metadata == null ? null : f.Metadata["contentmd5"];
                     }
                     catch
                     {
                     }
 
-                    ret.Add(x);
+                    ret.Add(fileInfo);
                 }
             }
             catch (Exception ex)
@@ -451,7 +451,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                 // ends the loop, and the blobs gathered so far are still returned.
                 await foreach (BlobItem blobItem in container.GetBlobsAsync())
                 {
-                    var x = new BlobFileInfo
+                    var fileInfo = new BlobFileInfo
                     {
                         BlobName = blobItem.Name
                     };
@@ -464,7 +464,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                     {
                         // A blob without a "contentmd5" entry throws here. It is caught, so the
                         // blob is added with a null checksum.
-                        x.MD5Checksum = blobdata.Value.Metadata == null ? null : blobdata.Value.Metadata["contentmd5"];
+                        fileInfo.MD5Checksum = blobdata.Value.Metadata == null ? null : blobdata.Value.Metadata["contentmd5"];
                     }
                     catch
                     {
@@ -475,7 +475,7 @@ namespace VelleRio.CloudService.Azure.CloudServices
                     {
                         Trace.WriteLine($"{md.Key}, {md.Value}");
                     }
-                    ret.Add(x);
+                    ret.Add(fileInfo);
                 }
             }
             catch (Exception ex)
